@@ -331,7 +331,7 @@ namespace PanaComp {
             while (retry-- > 0) {
                 // Stale input is flushed before each attempt, so a late reply to an earlier
                 // command is not taken as the answer to this one.
-                serialPort.ReadExisting();
+                serialPort.DiscardInBuffer();
                 serialPort.WriteLine(msg);
                 // A command containing "WD" is treated as a write, and that selects which reply
                 // letter the parser accepts.
