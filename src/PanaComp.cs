@@ -169,6 +169,12 @@ namespace PanaComp {
         public bool Unsubscribe(Int32 word) {
             bool b = false;
             int i;
+            // While the worker runs, only one removal can be pending at a time. This waits until
+            // the worker has applied the previous one before the index is looked up, and the
+            // worker performs the actual removal.
+            while (mRunning && mDeleteFlag) {
+                Thread.Sleep(10);
+            }
             for (i = 0; i < mSubscriptions.Count; i++) {
                 if (mSubscriptions[i].Word == word) {
                     b = true;
@@ -176,13 +182,7 @@ namespace PanaComp {
                 }
             }
             if (b) {
-                // While the worker runs, only one removal can be pending at a time. This waits
-                // until the worker has applied the previous one, and the worker performs the
-                // actual removal.
                 if (mRunning) {
-                    while (mDeleteFlag) {
-                        Thread.Sleep(10);
-                    }
                     mDeleteNdx = i;
                     mDeleteFlag = true;
                 } else {
@@ -388,6 +388,9 @@ namespace PanaComp {
                 if (mDeleteFlag) {
                     mSubscriptions.RemoveAt(mDeleteNdx);
                     mDeleteFlag = false;
+                    if (sndx >= mSubscriptions.Count) {
+                        sndx = 0;
+                    }
                 }
                 //  Send messages
                 if (Messages.Count > 0) {
@@ -413,8 +416,7 @@ namespace PanaComp {
                             OnChangeEvent(mSubscriptions[sndx].Word, a);
                         }
                     }
-                    // Wrapping here also covers the list having shrunk. If a deletion leaves sndx
-                    // at or past Count, the next pass indexes past the end.
+                    // A deletion that leaves sndx at or past Count wraps it where it is applied.
                     if (++sndx >= mSubscriptions.Count) {
                         sndx = 0;
                     }
