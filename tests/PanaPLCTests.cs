@@ -120,4 +120,41 @@ public class PanaPLCTests : IDisposable {
         StartStandIn();
         Assert.Equal(new[] { "power up" }, Until("change 100 0"));
     }
+
+    [Fact]
+    public void UnsubscribeLastWordWhileOpen() {
+        StartStandIn();
+        mPlc.Subscribe(100);
+        mPlc.Subscribe(101);
+        Open();
+        Until("change 101 0");
+        mPlc.Write(100, 5);
+        Until("change 100 5");      // the next poll is of word 101
+        Assert.True(mPlc.Unsubscribe(101));
+        mPlc.Write(100, 6);
+        Assert.Empty(Until("change 100 6"));
+        Close();
+    }
+
+    [Fact]
+    public void UnsubscribeSeveralWhileOpen() {
+        StartStandIn();
+        for (int w = 100; w <= 103; w++) {
+            mPlc.Subscribe(w);
+        }
+        Open();
+        Until("change 103 0");
+        Assert.True(mPlc.Unsubscribe(100));
+        Assert.True(mPlc.Unsubscribe(101));
+        Assert.True(mPlc.Unsubscribe(102));
+        // The worker applies the last removal on its next pass.
+        Assert.True(SpinWait.SpinUntil(() => mPlc.Subscriptions().Length == 1, 5000));
+        Assert.Equal(new[] { 103 }, mPlc.Subscriptions());
+        for (int w = 100; w <= 103; w++) {
+            mPlc.Write(w, 9);
+        }
+        Assert.Empty(Until("change 103 9"));
+        mPlc.Write(103, 10);        // a whole round of polls ends at 103 again
+        Assert.Empty(Until("change 103 10"));
+    }
 }
