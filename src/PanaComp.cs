@@ -86,7 +86,7 @@ namespace PanaComp {
             // Waits for the worker to finish. The worker closes the port itself, so the check
             // below only covers a port that was opened without a worker running.
             backgroundWorker.CancelAsync();
-            while (mRunning) {
+            while (mRunning || backgroundWorker.IsBusy) {
                 Thread.Sleep(50);
             }
             if (serialPort.IsOpen) {
@@ -107,7 +107,12 @@ namespace PanaComp {
             // sees the worker as running.
             mRunning = true;
             Messages.Clear();
+            // Without a SynchronizationContext the worker's completion, which ends IsBusy, runs on
+            // the thread pool, not on a UI thread that may be waiting in Close().
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             backgroundWorker.RunWorkerAsync();
+            SynchronizationContext.SetSynchronizationContext(context);
         }
 
         public Form InvokeForm {
@@ -198,10 +203,8 @@ namespace PanaComp {
         private void OnChangeEvent(Int32 address, Int32 value) {
             if (mOnChange != null) {
                 if (mInvokeForm != null) {
-                    // Invoke blocks the worker until the UI thread has run the handler, so a
-                    // handler that waits on Close() from the UI thread can never let the worker
-                    // finish.
-                    mInvokeForm.Invoke(mOnChange, this, address, value);
+                    // BeginInvoke does not hold the worker, so a handler may wait on Close().
+                    mInvokeForm.BeginInvoke(mOnChange, this, address, value);
                 } else {
                     mOnChange(this, address, value);
                 }
@@ -216,7 +219,7 @@ namespace PanaComp {
             }
             if (mOnError != null) {
                 if (mInvokeForm != null) {
-                    mInvokeForm.Invoke(mOnError, this);
+                    mInvokeForm.BeginInvoke(mOnError, this);
                 } else {
                     mOnError(this);
                 }
@@ -226,7 +229,7 @@ namespace PanaComp {
         private void OnPowerUpEvent() {
             if (mOnPowerUp != null) {
                 if (mInvokeForm != null) {
-                    mInvokeForm.Invoke(mOnPowerUp, this);
+                    mInvokeForm.BeginInvoke(mOnPowerUp, this);
                 } else {
                     mOnPowerUp(this);
                 }
