@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using PanaComp;
 using Xunit;
 
@@ -18,14 +19,40 @@ public class PanaPLCTests : IDisposable {
 
     public PanaPLCTests() {
         mPlc.Port = Environment.GetEnvironmentVariable("PLC_PORT");
-        mPlc.OnPowerUp += sender => mEvents.Add("power up");
-        mPlc.OnError += sender => mEvents.Add("error");
-        mPlc.OnChange += (sender, word, value) => mEvents.Add("change " + word + " " + value);
+        mPlc.OnPowerUp += sender => Add("power up");
+        mPlc.OnError += sender => Add("error");
+        mPlc.OnChange += (sender, word, value) => Add("change " + word + " " + value);
     }
 
     public void Dispose() {
         Task.Run(() => mPlc.Close()).Wait(5000);
         StopStandIn();
+        if (mPlc.InvokeForm != null) {
+            mPlc.InvokeForm.BeginInvoke(new Action(mPlc.InvokeForm.Close));
+        }
+    }
+
+    void Add(string ev) {
+        if (mPlc.InvokeForm != null && mPlc.InvokeForm.InvokeRequired) {
+            ev += " off the form's thread";
+        }
+        mEvents.Add(ev);
+    }
+
+    // Sets InvokeForm to a form whose message loop runs on a thread of its own.
+    void StartForm() {
+        ManualResetEvent shown = new ManualResetEvent(false);
+        Thread thread = new Thread(() => {
+            Form form = new Form();
+            form.Shown += (sender, e) => {
+                mPlc.InvokeForm = form;
+                shown.Set();
+            };
+            Application.Run(form);
+        });
+        thread.IsBackground = true;
+        thread.Start();
+        Assert.True(shown.WaitOne(10000), "the form did not show");
     }
 
     void StartStandIn() {
@@ -58,13 +85,6 @@ public class PanaPLCTests : IDisposable {
         }
     }
 
-    // Opens as a console program does: xunit's SynchronizationContext would count the running
-    // worker as a pending operation of the test and wait for it.
-    void Open() {
-        SynchronizationContext.SetSynchronizationContext(null);
-        mPlc.Open();
-    }
-
     void Close() {
         Assert.True(Task.Run(() => mPlc.Close()).Wait(5000), "Close() did not return");
     }
@@ -73,17 +93,17 @@ public class PanaPLCTests : IDisposable {
     public void OpenRaisesPowerUpAndReopensAfterClose() {
         StartStandIn();
         mPlc.Subscribe(100);
-        Open();
+        mPlc.Open();
         Assert.Equal(new[] { "power up" }, Until("change 100 0"));
         Close();
-        Open();
+        mPlc.Open();
         Assert.Empty(Until("power up"));
     }
 
     [Fact]
     public void OpenWithNoPlcRaisesError() {
         mPlc.Subscribe(100);
-        Open();
+        mPlc.Open();
         Assert.Empty(Until("error"));
     }
 
@@ -91,7 +111,7 @@ public class PanaPLCTests : IDisposable {
     public void WrittenWordIsReadBack() {
         StartStandIn();
         mPlc.Subscribe(200);
-        Open();
+        mPlc.Open();
         mPlc.Write(200, 0x1234);
         Assert.DoesNotContain("error", Until("change 200 4660"));
     }
@@ -101,7 +121,7 @@ public class PanaPLCTests : IDisposable {
         StartStandIn();
         mPlc.Subscribe(100);
         mPlc.Subscribe(101);
-        Open();
+        mPlc.Open();
         Assert.Equal(new[] { "power up", "change 100 0" }, Until("change 101 0"));
         Assert.Equal(new[] { 100, 101 }, mPlc.Subscriptions());
         Assert.False(mPlc.Unsubscribe(7));
@@ -113,7 +133,7 @@ public class PanaPLCTests : IDisposable {
     public void LinkLostAndRegained() {
         StartStandIn();
         mPlc.Subscribe(100);
-        Open();
+        mPlc.Open();
         Until("change 100 0");
         StopStandIn();
         Assert.Empty(Until("error"));
@@ -126,7 +146,7 @@ public class PanaPLCTests : IDisposable {
         StartStandIn();
         mPlc.Subscribe(100);
         mPlc.Subscribe(101);
-        Open();
+        mPlc.Open();
         Until("change 101 0");
         mPlc.Write(100, 5);
         Until("change 100 5");      // the next poll is of word 101
@@ -142,7 +162,7 @@ public class PanaPLCTests : IDisposable {
         for (int w = 100; w <= 103; w++) {
             mPlc.Subscribe(w);
         }
-        Open();
+        mPlc.Open();
         Until("change 103 0");
         Assert.True(mPlc.Unsubscribe(100));
         Assert.True(mPlc.Unsubscribe(101));
@@ -156,5 +176,40 @@ public class PanaPLCTests : IDisposable {
         Assert.Empty(Until("change 103 9"));
         mPlc.Write(103, 10);        // a whole round of polls ends at 103 again
         Assert.Empty(Until("change 103 10"));
+    }
+
+    [Fact]
+    public void EventsRunOnTheFormsThread() {
+        StartStandIn();
+        StartForm();
+        mPlc.Subscribe(100);
+        mPlc.Open();
+        Assert.Equal(new[] { "power up" }, Until("change 100 0"));
+    }
+
+    [Fact]
+    public void ChangeHandlerOnTheFormMayClose() {
+        StartStandIn();
+        StartForm();
+        ManualResetEvent closed = new ManualResetEvent(false);
+        mPlc.OnChange += (sender, word, value) => {
+            mPlc.Close();
+            closed.Set();
+        };
+        mPlc.Subscribe(100);
+        mPlc.Open();
+        Assert.True(closed.WaitOne(5000), "Close() in the handler did not return");
+    }
+
+    [Fact]
+    public void OpenAgainFromTheFormsThread() {
+        StartStandIn();
+        StartForm();
+        mPlc.Subscribe(100);
+        mPlc.InvokeForm.Invoke(new Action(mPlc.Open));
+        Assert.Equal(new[] { "power up" }, Until("change 100 0"));
+        Assert.True(Task.Run(() => mPlc.InvokeForm.Invoke(new Action(mPlc.Open))).Wait(5000), "Open() did not return");
+        Assert.Empty(Until("power up"));
+        Close();
     }
 }
