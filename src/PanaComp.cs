@@ -145,7 +145,7 @@ namespace PanaComp {
             msg.Append(string.Format("%01#WDD{0:00000}{1:00000}", word, word));
             // The value goes out low byte first, each byte as two hex digits: 0x1234 becomes
             // "3412". The "**" takes the place of a checksum.
-            msg.Append(string.Format("{0:X2}{1:X2}**", value & 0xFF, value / 0x100));
+            msg.Append(string.Format("{0:X2}{1:X2}**", value & 0xFF, (value >> 8) & 0xFF));
             Messages.Add(msg.ToString());
         }
         // Subscribe ---------

@@ -114,6 +114,8 @@ public class PanaPLCTests : IDisposable {
         mPlc.Open();
         mPlc.Write(200, 0x1234);
         Assert.DoesNotContain("error", Until("change 200 4660"));
+        mPlc.Write(200, -2);        // goes out as 16 bits, 0xFFFE
+        Assert.Empty(Until("change 200 65534"));
     }
 
     [Fact]
