@@ -426,6 +426,11 @@ namespace PanaComp {
                 }
                 Thread.Sleep(100);
             }   // while(!backgroundWorker.CancellationPending)
+            // A removal still pending when the loop ends is applied, so Unsubscribe()'s result holds.
+            if (mDeleteFlag) {
+                mSubscriptions.RemoveAt(mDeleteNdx);
+                mDeleteFlag = false;
+            }
             // Errors while closing are ignored, so mRunning is still cleared and Close() does not
             // wait forever.
             try {

@@ -155,7 +155,9 @@ public class PanaPLCTests : IDisposable {
         Assert.True(mPlc.Unsubscribe(101));
         mPlc.Write(100, 6);
         Assert.Empty(Until("change 100 6"));
-        Close();
+        Assert.True(mPlc.Unsubscribe(100));
+        Close();                    // before the worker's next pass
+        Assert.Empty(mPlc.Subscriptions());
     }
 
     [Fact]
