@@ -84,7 +84,8 @@ namespace PanaComp {
         //  Close the connection with the PLC
         public void Close() {
             // Waits for the worker to finish. The worker closes the port itself, so the check
-            // below only covers a port that was opened without a worker running.
+            // below only covers a port that was opened without a worker running, or left open by a
+            // worker that ended on an exception.
             backgroundWorker.CancelAsync();
             while (mRunning || backgroundWorker.IsBusy) {
                 Thread.Sleep(50);
@@ -441,6 +442,19 @@ namespace PanaComp {
             e.Cancel = true;
         }
 
+        // An exception ends DoWork before it clears mRunning: it is cleared here, so Close() and
+        // Unsubscribe() do not wait for a worker that is gone, and the link is reported lost.
+        private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+            if (e.Error != null) {
+                mRunning = false;
+                // This runs on the thread pool, where an InvokeForm already disposed would throw.
+                try {
+                    OnErrorEvent();
+                } catch {
+                }
+            }
+        }
+
         protected override void Dispose(bool disposing) {
             if (disposing && (components != null)) {
                 components.Dispose();
@@ -458,6 +472,7 @@ namespace PanaComp {
             this.serialPort.Parity = System.IO.Ports.Parity.Odd;
             this.backgroundWorker.WorkerSupportsCancellation = true;
             this.backgroundWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker_DoWork);
+            this.backgroundWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker_RunWorkerCompleted);
         }
     }
 }

@@ -183,6 +183,18 @@ public class PanaPLCTests : IDisposable {
     }
 
     [Fact]
+    public void ExceptionInTheWorkerRaisesErrorAndCloseReturns() {
+        StartStandIn();
+        mPlc.OnChange += (sender, word, value) => {
+            throw new InvalidOperationException();
+        };
+        mPlc.Subscribe(100);
+        mPlc.Open();
+        Assert.Equal(new[] { "power up", "change 100 0" }, Until("error"));
+        Close();
+    }
+
+    [Fact]
     public void EventsRunOnTheFormsThread() {
         StartStandIn();
         StartForm();
